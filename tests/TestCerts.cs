@@ -21,6 +21,12 @@ public sealed record TestCert(string CertPem, string KeyPem, string Sha256, X509
             Convert.ToHexString(SHA256.HashData(cert.RawData)), pfx);
     }
 
+    public static string Sha256Of(string pem)
+    {
+        using var cert = X509Certificate2.CreateFromPem(pem);
+        return Convert.ToHexString(SHA256.HashData(cert.RawData));
+    }
+
     /// <summary>Un listener TLS en loopback que sirve este certificado a cada conexión.</summary>
     public (int Port, CancellationTokenSource Stop) Serve()
     {
