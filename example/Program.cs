@@ -3,6 +3,7 @@
 using System.Text.Json;
 using Agent.Challenges;
 using Agent.Handlers;
+using Agent.Installers.Kubernetes;
 using Agent.Security;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
@@ -11,7 +12,7 @@ using Stubs.WindowsHost;
 
 if (args.Length != 3)
 {
-    Console.Error.WriteLine("uso: <vault.json> deploy|issue-internal-ca|http-challenge <file.json>");
+    Console.Error.WriteLine("uso: <vault.json> deploy|issue-internal-ca|http-challenge|test-connection <file.json>");
     return 2;
 }
 
@@ -23,9 +24,21 @@ var ct = CancellationToken.None;
 var store = new FileSecretStore(args[0]);
 var broker = new SecretLeaseBroker(store);
 var windowsHost = new StandInWindowsHost(Path.Combine(AppContext.BaseDirectory, "windows-host.json"));
-ITargetInstaller[] installers = [];
+ITargetInstaller[] installers =
+[
+    new KubernetesTargetInstaller(new KubernetesClient(), broker),
+];
 
-AgentCommandResult result = args[1] switch
+// El instalador del tipo del destino prueba su conexión dentro de un lease de test-connection.
+async Task<ConnectionTestResult> TestConnectionAsync(EndpointCommand c)
+{
+    var tester = installers.FirstOrDefault(i => string.Equals(i.TargetType, c.TargetType, StringComparison.OrdinalIgnoreCase)) as IConnectionTester;
+    if (tester is null) return new ConnectionTestResult(false, "target-type-not-supported");
+    using (broker.Open(c.TargetType, c.SiteName, SecretLeaseOperation.TestConnection))
+        return await tester.TestAsync(new ConnectionTestTarget(c.SiteName, c.Hostname, c.Port), ct);
+}
+
+object result = args[1] switch
 {
     "deploy" => await new DeployCertificateHandler(installers, broker, new ServedCertificateProbe())
         .HandleAsync(Read<DeployCertificateCommand>(), ct),
@@ -33,7 +46,11 @@ AgentCommandResult result = args[1] switch
         .HandleAsync(Read<IssueFromInternalCaCommand>(), ct),
     "http-challenge" => await new PublishHttpChallengeHandler(new HttpChallengeWriter())
         .HandleAsync(Read<PublishHttpChallengeCommand>(), ct),
+    "test-connection" => await TestConnectionAsync(Read<EndpointCommand>()),
     _ => AgentCommandResult.Fail("comando desconocido: " + args[1]),
 };
 Console.WriteLine(JsonSerializer.Serialize(result, json));
-return result.Success ? 0 : 1;
+return result is AgentCommandResult { Success: true } or ConnectionTestResult { Success: true } ? 0 : 1;
+
+/// <summary>Un endpoint de un destino: el archivo de test-connection y de enumerate-endpoints.</summary>
+internal sealed record EndpointCommand(string TargetType, string SiteName, string Hostname, int Port);
