@@ -3,6 +3,7 @@
 using System.Text.Json;
 using Agent.Challenges;
 using Agent.Handlers;
+using Agent.Installers.Iis;
 using Agent.Installers.Kubernetes;
 using Agent.Security;
 using ControlPlane.Core.Commands;
@@ -12,7 +13,7 @@ using Stubs.WindowsHost;
 
 if (args.Length != 3)
 {
-    Console.Error.WriteLine("uso: <vault.json> deploy|issue-internal-ca|http-challenge|test-connection <file.json>");
+    Console.Error.WriteLine("uso: <vault.json> deploy|issue-internal-ca|http-challenge|test-connection|enumerate-endpoints <file.json>");
     return 2;
 }
 
@@ -27,6 +28,7 @@ var windowsHost = new StandInWindowsHost(Path.Combine(AppContext.BaseDirectory, 
 ITargetInstaller[] installers =
 [
     new KubernetesTargetInstaller(new KubernetesClient(), broker),
+    new IisTargetInstaller(new IisOpsFactory(windowsHost), broker),
 ];
 
 // El instalador del tipo del destino prueba su conexión dentro de un lease de test-connection.
@@ -38,6 +40,15 @@ async Task<ConnectionTestResult> TestConnectionAsync(EndpointCommand c)
         return await tester.TestAsync(new ConnectionTestTarget(c.SiteName, c.Hostname, c.Port), ct);
 }
 
+// Los endpoints TLS que el destino sirve, dentro de un lease de enumerate-endpoints.
+async Task<IReadOnlyList<EnumeratedTargetEndpoint>> EnumerateEndpointsAsync(EndpointCommand c)
+{
+    var enumerator = installers.FirstOrDefault(i => string.Equals(i.TargetType, c.TargetType, StringComparison.OrdinalIgnoreCase)) as ITargetEndpointEnumerator;
+    if (enumerator is null) return [];
+    using (broker.Open(c.TargetType, c.SiteName, SecretLeaseOperation.EnumerateEndpoints))
+        return await enumerator.EnumerateEndpointsAsync(new TargetEndpointQuery(c.SiteName, c.Hostname, c.Port), ct);
+}
+
 object result = args[1] switch
 {
     "deploy" => await new DeployCertificateHandler(installers, broker, new ServedCertificateProbe())
@@ -47,10 +58,11 @@ object result = args[1] switch
     "http-challenge" => await new PublishHttpChallengeHandler(new HttpChallengeWriter())
         .HandleAsync(Read<PublishHttpChallengeCommand>(), ct),
     "test-connection" => await TestConnectionAsync(Read<EndpointCommand>()),
+    "enumerate-endpoints" => await EnumerateEndpointsAsync(Read<EndpointCommand>()),
     _ => AgentCommandResult.Fail("comando desconocido: " + args[1]),
 };
 Console.WriteLine(JsonSerializer.Serialize(result, json));
-return result is AgentCommandResult { Success: true } or ConnectionTestResult { Success: true } ? 0 : 1;
+return result is AgentCommandResult { Success: true } or ConnectionTestResult { Success: true } or IReadOnlyList<EnumeratedTargetEndpoint> ? 0 : 1;
 
 /// <summary>Un endpoint de un destino: el archivo de test-connection y de enumerate-endpoints.</summary>
 internal sealed record EndpointCommand(string TargetType, string SiteName, string Hostname, int Port);

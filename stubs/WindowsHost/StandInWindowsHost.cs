@@ -112,9 +112,4 @@ public sealed partial class StandInWindowsHost : IWsManExecutorFactory
         File.WriteAllText(path, id.ToString());
         return id;
     }
-
-    // The IIS side is written with the IIS part.
-    private void StartIis() { }
-
-    private RemoteExecutionResult RunIis(string script) => new(1, "", "The term is not recognized as the name of a cmdlet.");
 }
