@@ -3,6 +3,7 @@
 using System.Text.Json;
 using Agent.Challenges;
 using Agent.Handlers;
+using Agent.Installers.FileReload;
 using Agent.Installers.Iis;
 using Agent.Installers.Kubernetes;
 using Agent.Security;
@@ -25,8 +26,12 @@ var ct = CancellationToken.None;
 var store = new FileSecretStore(args[0]);
 var broker = new SecretLeaseBroker(store);
 var windowsHost = new StandInWindowsHost(Path.Combine(AppContext.BaseDirectory, "windows-host.json"));
+var files = new ShellFileReloadOpsFactory();
 ITargetInstaller[] installers =
 [
+    new FileReloadTargetInstaller("Nginx", files, broker),
+    new FileReloadTargetInstaller("Apache", files, broker),
+    new FileReloadTargetInstaller("HAProxy", files, broker),
     new KubernetesTargetInstaller(new KubernetesClient(), broker),
     new IisTargetInstaller(new IisOpsFactory(windowsHost), broker),
 ];

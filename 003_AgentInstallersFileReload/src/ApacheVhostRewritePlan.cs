@@ -68,7 +68,7 @@ public static class ApacheVhostRewritePlan
                 Observado(e.Vhost, e.Tls), certificateNames, hostnameDelDestino)))
             .ToArray();
 
-        //   SinTls, AlCatalogo, Propio → left alone
+        //   NoCubierto, SinTls, Ilegible → left alone
         //   Adoptable                  → reported as adoptable, not rewritten
         //   a wildcard canonical certificate where the vhost already serves a more specific
         //   one                        → SkippedMoreSpecific (reported, not rewritten)
@@ -77,7 +77,7 @@ public static class ApacheVhostRewritePlan
         {
             // The gate above ran before classification, so a vhost skipped here may still have
             // caused a refusal.
-            if (estado is EstadoDelSitio.AlCatalogo or EstadoDelSitio.Propio or EstadoDelSitio.SinTls) continue;
+            if (estado is EstadoDelSitio.NoCubierto or EstadoDelSitio.Ilegible or EstadoDelSitio.SinTls) continue;
             if (estado == EstadoDelSitio.Adoptable)
             {
                 // Adoptable implies TLS directives were observed, which is why the null-forgiving
@@ -99,7 +99,7 @@ public static class ApacheVhostRewritePlan
         // A name the distributed certificate covers that is ALREADY served by a TLS vhost
         // needs nothing.
         var namesWithTls = clasificados
-            .Where(e => e.Estado is EstadoDelSitio.Distinto or EstadoDelSitio.Adoptable)
+            .Where(e => e.Estado is EstadoDelSitio.Gestionado or EstadoDelSitio.Adoptable)
             .SelectMany(e => NamesOf(e.Vhost))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 

@@ -498,7 +498,7 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
 
         // Si el archivo del certificado todavía no existe, la validación no se ejecuta.
         var canonicalName = CanonicalCertificatePaths.NameFor(material.CertificatePem);
-        var files = CanonicalCertificatePaths.Resolve(conn, canonicalName, false);
+        var files = CanonicalCertificatePaths.Resolve(conn, canonicalName, EsBundleUnico);
         var ops = await _opsFactory.OpenAsync(conn, ct);
         try
         {
@@ -589,7 +589,7 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
         var conn = await ConnAsync(b, ct);
         // The paths come from the name recorded in the backup, not from the current certificate,
         // so rollback touches the same files that BackupAsync saved.
-        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, false);
+        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, EsBundleUnico);
         var ops = await _opsFactory.OpenAsync(conn, ct);
         try
         {
@@ -698,7 +698,7 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
     public async Task DiscardCheckpointAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)
     {
         var conn = await ConnAsync(b, ct);
-        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, false);
+        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, EsBundleUnico);
         var ops = await _opsFactory.OpenAsync(conn, ct);
         try
         {
@@ -728,7 +728,7 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
     public async Task<bool> IsRollbackStateRestoredAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)
     {
         var conn = await ConnAsync(b, ct);
-        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, false);
+        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, EsBundleUnico);
         var ops = await _opsFactory.OpenAsync(conn, ct);
         try
         {

@@ -78,7 +78,7 @@ public static class NginxServerRewritePlan
         // Un nombre que un bloque con TLS ya entrega no cuenta como pendiente aunque un bloque
         // sin TLS lo repita.
         var covered = clasificados
-            .Where(e => e.Estado is EstadoDelSitio.Cubierto or EstadoDelSitio.Adoptable)
+            .Where(e => e.Estado is EstadoDelSitio.Gestionado or EstadoDelSitio.Adoptable)
             .SelectMany(e => NombresDe(e.Bloque))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // These are names the certificate covers that appear only in blocks without TLS; each is
