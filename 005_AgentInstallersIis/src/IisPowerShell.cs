@@ -1,7 +1,7 @@
 namespace Agent.Installers.Iis;
 
 using System.Globalization;
-using System.Text;
+using ControlPlane.Core.Contracts;
 
 /// <summary>
 /// Los scripts PowerShell (módulo WebAdministration) que ejecuta <see cref="WsManIisOps"/>. Cada
@@ -69,16 +69,5 @@ public static class IisPowerShell
     private static string Binding(string site, string hostname, int port)
         => "$site = " + Citar(site) + "\n$hostName = " + Citar(hostname) + "\n$port = " + port.ToString(CultureInfo.InvariantCulture) + "\n";
 
-    /// <summary>
-    /// Cadena entre comillas simples con cada comilla duplicada (también las tipográficas, que
-    /// PowerShell toma por simples); un carácter de control no se puede citar.
-    /// </summary>
-    private static string Citar(string value)
-    {
-        if (value.Any(char.IsControl))
-            throw new ArgumentException("El valor lleva un carácter de control que no se puede citar en PowerShell.", nameof(value));
-        var sb = new StringBuilder("'");
-        foreach (var c in value) sb.Append(c is '\'' or '\u2018' or '\u2019' or '\u201A' or '\u201B' ? new string(c, 2) : c.ToString());
-        return sb.Append('\'').ToString();
-    }
+    private static string Citar(string value) => RemoteScript.Quote(value);
 }

@@ -17,3 +17,21 @@ public sealed class WsManCertificateMismatchException(string message) : Exceptio
 /// </summary>
 public sealed record WsManEndpoint(
     string Host, int Port, bool UseHttps, string? Username, string? Password, string? PinnedServerThumbprint = null);
+
+/// <summary>Los valores que entran en un script PowerShell remoto.</summary>
+public static class RemoteScript
+{
+    /// <summary>
+    /// Cadena entre comillas simples con cada comilla duplicada (también las tipográficas, que
+    /// PowerShell toma por simples), así ningún valor puede cerrarla; un carácter de control no se
+    /// puede citar: ArgumentException.
+    /// </summary>
+    public static string Quote(string value)
+    {
+        if (value.Any(char.IsControl))
+            throw new ArgumentException("El valor lleva un carácter de control que no se puede citar en PowerShell.", nameof(value));
+        var sb = new System.Text.StringBuilder("'");
+        foreach (var c in value) sb.Append(c is '\'' or '\u2018' or '\u2019' or '\u201A' or '\u201B' ? new string(c, 2) : c.ToString());
+        return sb.Append('\'').ToString();
+    }
+}

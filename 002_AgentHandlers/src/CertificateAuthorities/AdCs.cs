@@ -76,16 +76,5 @@ public static class AdCsPowerShell
         catch (FormatException) { return null; }
     }
 
-    /// <summary>
-    /// Cadena de PowerShell entre comillas simples, con cada comilla (también las tipográficas,
-    /// que PowerShell toma por simples) duplicada; un carácter de control no se puede citar.
-    /// </summary>
-    private static string Citar(string value)
-    {
-        if (value.Any(char.IsControl))
-            throw new ArgumentException("El valor lleva un carácter de control que no se puede citar en PowerShell.", nameof(value));
-        var sb = new StringBuilder("'");
-        foreach (var c in value) sb.Append(c is '\'' or '\u2018' or '\u2019' or '\u201A' or '\u201B' ? new string(c, 2) : c.ToString());
-        return sb.Append('\'').ToString();
-    }
+    private static string Citar(string value) => RemoteScript.Quote(value);
 }
