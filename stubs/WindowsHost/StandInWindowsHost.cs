@@ -81,7 +81,6 @@ public sealed partial class StandInWindowsHost : IWsManExecutorFactory
     private RemoteExecutionResult Certreq(string script)
     {
         var csr = Convert.FromBase64String(Arg(script, "FromBase64String("));
-        Arg(script, "-config ");
         var template = Arg(script, "-attrib ").Split(':', 2)[1];
         CertificateRequest req;
         try { req = CertificateRequest.LoadSigningRequest(csr, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1); }
