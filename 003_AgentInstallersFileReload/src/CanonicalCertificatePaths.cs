@@ -1,4 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ControlPlane.Core.Contracts;
 
@@ -35,12 +34,8 @@ public static class CanonicalCertificatePaths
     /// </summary>
     public static string NameFor(string certificatePem)
     {
-        using var cert = X509Certificate2.CreateFromPem(certificatePem);
-        var name = cert.SubjectName.EnumerateRelativeDistinguishedNames()
-            .Where(rdn => !rdn.HasMultipleElements && rdn.GetSingleElementType().Value == "2.5.4.3")
-            .Select(rdn => rdn.GetSingleElementValue()).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v));
-        if (string.IsNullOrWhiteSpace(name))
-            name = cert.Extensions.OfType<X509SubjectAlternativeNameExtension>().SelectMany(e => e.EnumerateDnsNames()).FirstOrDefault();
+        // los nombres del certificado empiezan por su CN; sin él, por el primer nombre DNS
+        var name = FileReloadTargetInstaller.NamesOf(certificatePem).FirstOrDefault();
         if (string.IsNullOrWhiteSpace(name))
             throw new TargetOperationFailedException(TargetFailureTokens.CertificadoSinNombre,
                 "El certificado no tiene CN ni nombres DNS de los que sacar el nombre de sus archivos.");

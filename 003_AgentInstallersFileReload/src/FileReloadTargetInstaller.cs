@@ -379,7 +379,7 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
     /// Los nombres a los que ESTE certificado responde, con el CN primero y los DNS de la
     /// SAN detrás, sin repetir (sin distinguir mayúsculas).
     /// </summary>
-    private static IReadOnlyList<string> NamesOf(string certificatePem)
+    internal static IReadOnlyList<string> NamesOf(string certificatePem)
     {
         using var cert = X509Certificate2.CreateFromPem(certificatePem);
         var nombres = new List<string>();
