@@ -25,8 +25,8 @@ public class DeployHandlerTests
             Calls.Add("install:" + b.Hostname);
             await vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
             await vault.Lease.ReadAsync("fake-conn:" + b.SiteName, ct);
-            try { await vault.Lease.ReadAsync("fake-conn:other", ct); }
-            catch (UnauthorizedAccessException) { Calls.Add("other-site-refused"); }
+            try { await vault.Lease.ReadAsync("other-conn:site1", ct); }
+            catch (UnauthorizedAccessException) { Calls.Add("other-type-refused"); }
             Served = BreakInstall ? "BROKEN" : TestCert.Sha256Of(material.CertificatePem);
         }
 
@@ -56,7 +56,7 @@ public class DeployHandlerTests
     {
         var broker = new SecretLeaseBroker(new FileSecretStore(HandlersTests.Vault(new Dictionary<string, object>
         {
-            ["keys/web"] = cert.KeyPem, ["fake-conn:site1"] = new { Url = "x" }, ["fake-conn:other"] = "y",
+            ["keys/web"] = cert.KeyPem, ["fake-conn:site1"] = new { Url = "x" }, ["fake-conn:other"] = "y", ["other-conn:site1"] = "z",
         })));
         var installer = new FakeInstaller(broker);
         return (new DeployCertificateHandler([installer], broker, new NoObserver(), (_, _) => Task.CompletedTask), installer, broker);
@@ -118,14 +118,17 @@ public class DeployHandlerTests
     {
         var cert = TestCert.Make("www.example.test");
         var (handler, installer, broker) = Setup(cert);
-        var result = await handler.HandleAsync(Command(cert), default);
+        // un endpoint de otro sitio del mismo tipo lee su propio registro de conexión
+        var result = await handler.HandleAsync(Command(cert,
+            new DeployEndpoint(null, "www.example.test", 443), new DeployEndpoint("other", "api.example.test", 443)), default);
 
-        Assert.True(result.Success);
-        Assert.Contains("other-site-refused", installer.Calls);
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(2, installer.Calls.Count(c => c == "other-type-refused"));
         Assert.Throws<InvalidOperationException>(() => broker.Lease);
         var handle = broker.Open("fake", "site1", SecretLeaseOperation.Backup);
         var lease = handle.Lease;
         Assert.NotNull(await lease.ReadAsync("fake-conn:site1", default));
+        Assert.NotNull(await lease.ReadAsync("fake-conn:other", default));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => lease.ReadAsync("keys/web", default));
         handle.Dispose();
         await Assert.ThrowsAsync<ObjectDisposedException>(() => lease.ReadAsync("fake-conn:site1", default));

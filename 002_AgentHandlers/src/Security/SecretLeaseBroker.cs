@@ -14,7 +14,7 @@ public sealed class SecretLeaseBroker(ISecretStore store) : IPluginVault
 
     public SecretLeaseHandle Open(string targetType, string siteName, string operation, string? grantedRef = null)
     {
-        var handle = new SecretLeaseHandle(this, _actual.Value, new SiteLease(store, siteName, grantedRef));
+        var handle = new SecretLeaseHandle(this, _actual.Value, new TargetLease(store, targetType, siteName, grantedRef));
         _actual.Value = handle;
         return handle;
     }
@@ -32,10 +32,10 @@ public sealed class SecretLeaseBroker(ISecretStore store) : IPluginVault
 public sealed class SecretLeaseHandle : IDisposable
 {
     private readonly SecretLeaseBroker _broker;
-    private readonly SiteLease _lease;
+    private readonly TargetLease _lease;
     internal SecretLeaseHandle? Parent { get; }
 
-    internal SecretLeaseHandle(SecretLeaseBroker broker, SecretLeaseHandle? parent, SiteLease lease)
+    internal SecretLeaseHandle(SecretLeaseBroker broker, SecretLeaseHandle? parent, TargetLease lease)
     {
         _broker = broker;
         Parent = parent;
@@ -51,17 +51,21 @@ public sealed class SecretLeaseHandle : IDisposable
     }
 }
 
-/// <summary>Lee la referencia concedida y los registros de su propio sitio; nada más.</summary>
-internal sealed class SiteLease(ISecretStore store, string siteName, string? grantedRef) : ISecretLease
+/// <summary>
+/// Lee la referencia concedida y los registros de conexión de su tipo de destino,
+/// <c>{tipo en minúsculas}-conn:{cualquier sitio}</c>: un despliegue llega a endpoints de otros sitios.
+/// Nada más.
+/// </summary>
+internal sealed class TargetLease(ISecretStore store, string targetType, string siteName, string? grantedRef) : ISecretLease
 {
     internal bool Disposed;
 
     public Task<string> ReadAsync(string reference, CancellationToken ct)
     {
         ObjectDisposedException.ThrowIf(Disposed, this);
-        var delSitio = !string.IsNullOrEmpty(siteName) && reference.Split(':')[^1] == siteName;
-        if (reference != grantedRef && !delSitio)
-            throw new UnauthorizedAccessException($"El lease del sitio '{siteName}' no concede '{reference}'.");
+        var delTipo = reference.StartsWith(targetType.ToLowerInvariant() + "-conn:", StringComparison.Ordinal);
+        if (reference != grantedRef && !delTipo)
+            throw new UnauthorizedAccessException($"El lease de '{targetType}' del sitio '{siteName}' no concede '{reference}'.");
         return store.ResolveAsync(reference, ct);
     }
 }
