@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Agent.Handlers;
 using Agent.Installers.Iis;
@@ -91,6 +93,25 @@ public class IisTests
 
         await installer.RollbackAsync(binding, new InstallBackup("iis-binding-v1:none", _first.Sha256), default);
         Assert.Null(await ops.GetBoundThumbprintAsync("Default Web Site", "localhost", port, default));
+    }
+
+    [Fact]
+    public async Task TestConnectionToAnEndpointThatNeverHandshakesAnswersTimeout()
+    {
+        // acepta TCP y nunca responde al handshake: la sonda agota su límite de 10 s
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var port = ((IPEndPoint)silent.LocalEndpoint).Port;
+        var host = new StandInWindowsHost(_settings, _state);
+        var (_, installer, broker) = Setup(host);
+        await using (var ops = await new IisOpsFactory(host).OpenAsync(new IisConnection(IisExecutionMode.WsMan, "win01"), default))
+            await ops.BindAsync("Default Web Site", "localhost", port, await ops.ImportPfxAsync(_first.Cert.Export(X509ContentType.Pfx, ""), "", default), default);
+
+        // el límite de quien llama, más largo, solo evita que la prueba se cuelgue si la sonda no tiene el suyo
+        using var caller = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using (broker.Open("iis", "Default Web Site", SecretLeaseOperation.TestConnection))
+            Assert.Equal("tls-endpoint-timeout", (await ((IConnectionTester)installer).TestAsync(new ConnectionTestTarget("Default Web Site", "localhost", port), caller.Token)).Detail);
+        silent.Stop();
     }
 
     [Fact]
