@@ -98,7 +98,10 @@ public sealed partial class StandInWindowsHost : IWsManExecutorFactory
             return Ok(head + "Certificate not issued (Denied) Denied by Policy Module  0x80094800, The request was for a certificate template that is not supported by the Active Directory Certificate Services policy: " + template + ".\n\nADCS-REQUEST-ID:" + id + "\nADCS-STATUS:DENIED\n");
 
         var serial = BitConverter.GetBytes(id).Reverse().ToArray();
-        using var cert = req.Create(_ca, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1), serial);
+        // signed with the CA's RSA key through a generator, so a request with an RSA or an EC key is issued alike
+        using var caKey = _ca.GetRSAPrivateKey()!;
+        using var cert = req.Create(_ca.SubjectName, X509SignatureGenerator.CreateForRSA(caKey, RSASignaturePadding.Pkcs1),
+            DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1), serial);
         var chain = new X509Certificate2Collection { cert, _ca }.Export(X509ContentType.Pkcs7)!;
         return Ok(head + "Certificate retrieved(Issued) Issued\n\nADCS-REQUEST-ID:" + id
                   + "\nADCS-CERT:" + Convert.ToBase64String(cert.RawData) + "\nADCS-CHAIN:" + Convert.ToBase64String(chain) + "\n");
