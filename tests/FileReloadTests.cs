@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Agent.Handlers;
 using Agent.Installers.FileReload;
 using Agent.Security;
@@ -93,6 +94,13 @@ public class FileReloadTests
             Assert.True(provisioned.Success, string.Join(" | ", provisioned.Steps));
             Assert.Equal(_d.Sha256, await Served(18444, _d.Sha256));
             Assert.True(File.Exists("/etc/nginx/sites-available/localhost-18444.conf"));
+
+            // una escritura que falla entre el link y el sello del marcador: la reversión no deja el link colgando
+            var cut = new NginxEndpointProvisioner(DispatchProxy.Create<IFileReloadOps, SealWriteFails>());
+            var files = new CertificateFileSet(_dir + "/certs/localhost.crt", _dir + "/certs/private/localhost.key", null, true);
+            await Assert.ThrowsAsync<IOException>(() => cut.EnsureAsync("localhost", 18446, files, default));
+            Assert.True(await cut.UndoAsync("localhost", 18446, default));
+            Sh("nginx -t");
         }
         finally
         {
@@ -146,14 +154,16 @@ public class FileReloadTests
             Assert.True((await plain.HandleAsync(Deploy("HAProxy", _a, "keys/a", 18643), default)).Success);
             Assert.Equal(_a.Sha256, await Served(18643, _a.Sha256));
             Assert.Contains(_a.KeyPem.Trim(), File.ReadAllText(_dir + "/old.pem"));
+            Assert.DoesNotContain(Directory.GetFiles(ApacheVhostRewriter.StateDirectory + "/backups"), f => File.ReadAllText(f).Contains(_old.KeyPem.Trim()));
 
             var handler = Handler("HAProxy", new { UsesCanonicalPaths = true, CertDirectory = _dir + "/certs", ReloadCommand = reload });
             Assert.True((await handler.HandleAsync(Deploy("HAProxy", _b, "keys/b", 18643), default)).Success);
             Assert.Equal(_b.Sha256, await Served(18643, _b.Sha256));
             Assert.Contains($"crt {_dir}/certs/localhost.pem", File.ReadAllText(cfg));
 
-            var noReload = Handler("HAProxy", new { UsesCanonicalPaths = true, CertDirectory = _dir + "/certs", ReloadCommand = "true" });
+            var noReload = Handler("HAProxy", new { UsesCanonicalPaths = true, CertDirectory = _dir + "/certs", ReloadCommand = "true", ConfigTestCommand = "haproxy -c -f " + cfg });
             var failed = await noReload.HandleAsync(Deploy("HAProxy", _c, "keys/c", 18643), default);
+            Assert.Contains(new AgentStepResult("PreflightConfigTest", true), failed.Steps);
             Assert.True(failed.RollbackVerified, string.Join(" | ", failed.Steps));
             Assert.StartsWith(_b.CertPem.Trim(), File.ReadAllText(_dir + "/certs/localhost.pem"));
         }
@@ -163,4 +173,15 @@ public class FileReloadTests
             Sh($"kill $(cat {_dir}/haproxy.pid)");
         }
     }
+}
+
+/// <summary>Las operaciones de la shell, salvo la escritura que sella el marcador del aprovisionador de nginx, que falla.</summary>
+public class SealWriteFails : DispatchProxy
+{
+    private readonly IFileReloadOps _inner = new ShellFileReloadOps();
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+        => method!.Name == nameof(IFileReloadOps.WriteFileAsync) && ((string)args![1]!).Contains("enabled-by", StringComparison.Ordinal)
+            ? Task.FromException(new IOException("disk full"))
+            : method.Invoke(_inner, args);
 }

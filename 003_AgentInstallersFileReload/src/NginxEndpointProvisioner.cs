@@ -26,7 +26,7 @@ public sealed class NginxEndpointProvisioner(IFileReloadOps ops) : IEndpointProv
     public const string ConfigDumpCommand = "nginx -T 2>/dev/null";
 
     /// <summary>Sello de que ESTE despliegue habilitó el link, dentro del marcador. Sin el sello, la
-    /// reversión no toca el link.</summary>
+    /// reversión sólo borra el link si apunta a la conf que ella misma borra.</summary>
     private const string SiteEnabledByUs = "site=enabled-by-orbit";
 
     /// <summary>Herramental + layout mínimo, las dos cosas en un probe: o están o Ensure se va
@@ -80,7 +80,7 @@ public sealed class NginxEndpointProvisioner(IFileReloadOps ops) : IEndpointProv
         var marker = MarkerPath(hostname, port);
 
         // 1) Marcador ANTES: si algo falla después, la reversión sabe que la conf es nuestra.
-        //    Todavía sin SiteEnabledByUs, así que la reversión no toca el link.
+        //    Todavía sin SiteEnabledByUs, así que la reversión sólo quita un link que apunte a esta conf.
         await _ops.WriteFileAsync(marker, $"site={name}\n", false, ct);
 
         // 2) La conf, ANTES del ln.
@@ -90,7 +90,7 @@ public sealed class NginxEndpointProvisioner(IFileReloadOps ops) : IEndpointProv
         //    explícita si sites-enabled no es escribible.
         var linked = await _ops.RunProbeAsync($"ln -sfn {EndpointNames.Quote(site)} {EndpointNames.Quote(link)}", ct);
         // At this point the marker and the site file exist but carry no seal, so a rollback
-        // removes the site file and the marker and leaves the link alone.
+        // removes the site file and the marker, and the link only if it points at that file.
         if (linked.ExitCode != 0)
         {
             throw new TargetOperationFailedException(
@@ -140,6 +140,14 @@ public sealed class NginxEndpointProvisioner(IFileReloadOps ops) : IEndpointProv
                     "provisioned-vhost-not-disabled",
                     $"No se pudo deshabilitar el bloque server creado por el despliegue (rm devolvió {disabled.ExitCode}).");
             }
+        }
+        else
+        {
+            // Un corte entre el ln y el sello deja el link: si apunta a la conf que se borra abajo,
+            // quedaría colgando y nginx no cargaría su configuración.
+            var link = EndpointNames.Quote($"{SitesEnabled}/{name}.conf");
+            var site = EndpointNames.Quote($"{SitesAvailable}/{name}.conf");
+            await _ops.RunProbeAsync($"test \"$(readlink {link})\" != {site} || rm -f {link}", ct);
         }
 
         // El archivo se BORRA: acá no hay nada anterior que restaurar.
