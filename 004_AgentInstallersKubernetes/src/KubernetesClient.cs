@@ -129,7 +129,7 @@ public sealed class KubernetesClient : IKubernetesClient
         return string.IsNullOrEmpty(raw) ? null : Encoding.UTF8.GetString(Convert.FromBase64String(raw));
     }
 
-    private static string BuildSecretJson(KubernetesConnection conn, string certChainPem, string privateKeyPem, string? resourceVersion)
+    private static string BuildSecretJson(KubernetesConnection conn, string certChainPem, string privateKeyPem, string? resourceVersion, JsonNode? existing = null)
     {
         // `resourceVersion` en el cuerpo del PUT activa el control de concurrencia optimista de
         // Kubernetes (`Conflict` si el Secret cambió entre la lectura y la escritura).
@@ -137,17 +137,20 @@ public sealed class KubernetesClient : IKubernetesClient
         // A create sends no resourceVersion. If another writer creates the Secret first, the POST
         // is rejected and EnsureSuccessStatusCode throws.
         if (resourceVersion is not null) metadata["resourceVersion"] = resourceVersion;
+        // El PUT sustituye el Secret entero: las etiquetas, las anotaciones y las demás claves del
+        // existente viajan en el cuerpo para no borrarlas.
+        foreach (var campo in new[] { "labels", "annotations" })
+            if (existing?["metadata"]?[campo] is JsonNode valor) metadata[campo] = valor.DeepClone();
+        var data = existing?["data"]?.DeepClone() as JsonObject ?? new JsonObject();
+        data["tls.crt"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(certChainPem));
+        data["tls.key"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(privateKeyPem));
         var root = new JsonObject
         {
             ["apiVersion"] = "v1",
             ["kind"] = "Secret",
             ["metadata"] = metadata,
             ["type"] = "kubernetes.io/tls",
-            ["data"] = new JsonObject
-            {
-                ["tls.crt"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(certChainPem)),
-                ["tls.key"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(privateKeyPem))
-            }
+            ["data"] = data
         };
         return root.ToJsonString();
     }
@@ -182,7 +185,7 @@ public sealed class KubernetesClient : IKubernetesClient
         // If the Secret has no resourceVersion, none is sent, and the PUT replaces the Secret
         // without a concurrency check.
         var resourceVersion = (string?)existing["metadata"]?["resourceVersion"];
-        var replaceBody = BuildSecretJson(conn, certChainPem, privateKeyPem, resourceVersion);
+        var replaceBody = BuildSecretJson(conn, certChainPem, privateKeyPem, resourceVersion, existing);
         using var replace = new StringContent(replaceBody, Encoding.UTF8, "application/json");
         var put = await http.PutAsync(ItemUrl(conn), replace, ct);
         put.EnsureSuccessStatusCode();
