@@ -576,9 +576,10 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
         }
         catch (Exception ex) when (ex is System.IO.IOException or System.Net.Sockets.SocketException
             or System.Security.Authentication.AuthenticationException
-            or TimeoutException or OperationCanceledException)
+            or TimeoutException || (ex is OperationCanceledException && !ct.IsCancellationRequested))
         {
-            // A probe the satellite could not complete is not a verified mismatch.
+            // A probe the satellite could not complete is not a verified mismatch. The caller's own
+            // cancellation propagates.
             return new VerifyResult(false, null, TlsProbeTokens.Clasificar(ex));
         }
     }

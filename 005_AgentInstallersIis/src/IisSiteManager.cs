@@ -109,7 +109,8 @@ public sealed class IisSiteManager : IIisBindingEnumerator, IIisSiteManager
         }
 
         var hash = Convert.FromHexString(thumbprint);
-        site.Bindings.Add($"*:{port}:{hostname}", hash, "My", SslFlags.None);
+        // Con nombre de host, SNI: un enlace sin SNI cambiaría el certificado de todo el IP:puerto.
+        site.Bindings.Add($"*:{port}:{hostname}", hash, "My", string.IsNullOrEmpty(hostname) ? SslFlags.None : SslFlags.Sni);
         manager.CommitChanges();
     }
 

@@ -172,9 +172,10 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
             var ok = string.Equals(served, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
             return new VerifyResult(ok, served, ok ? null : TlsProbeTokens.HuellaDistintaCon(served));
         }
-        catch (Exception ex) when (ex is IOException or SocketException or AuthenticationException or TimeoutException or OperationCanceledException)
+        catch (Exception ex) when (ex is IOException or SocketException or AuthenticationException or TimeoutException
+            || (ex is OperationCanceledException && !ct.IsCancellationRequested))
         {
-            // Fallo transitorio de la sonda TLS.
+            // Fallo transitorio de la sonda TLS, o su propio límite; la cancelación de quien llama se propaga.
             return new VerifyResult(false, null, TlsProbeTokens.Clasificar(ex));
         }
     }
