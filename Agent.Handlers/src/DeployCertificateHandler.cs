@@ -64,7 +64,7 @@ public sealed class DeployCertificateHandler
         SecretLeaseHandle Lease(string operation, string? grantedRef = null) =>
             _leases.Open(cmd.Binding.TargetType, cmd.Binding.SiteName, operation, grantedRef);
 
-        // preflight before anything touches the target (HOST-009)
+        // preflight before anything touches the target
         DeployPreflight.Result pre;
         try
         {
@@ -122,7 +122,7 @@ public sealed class DeployCertificateHandler
                     steps.ToArray());
         }
 
-        // backup (HOST-010)
+        // backup
         InstallBackup backup;
         try
         {
@@ -189,13 +189,13 @@ public sealed class DeployCertificateHandler
             // completion and commit each absorb their own failures, except a cancellation thrown
             // by the observer or the name reporter, which lands in the rollback.
             pasoEnCurso = "Cierre";
-            // observe the endpoint itself (HOST-014); a failure is recorded in the step
+            // observe the endpoint itself; a failure is recorded in the step
             // list of an otherwise-successful deploy.
             var observed = await ObserveEndpointAsync(installer, cmd, steps, Lease, ct);
             // the names the certificate now covers that no binding serves over TLS
             IReadOnlyList<string> coveredNamesWithoutTls = await ReportCoveredNamesWithoutTlsAsync(installer, cmd, Lease, ct);
             await ReportChainCompletionAsync(installer, cmd, backup, steps, Lease, ct);
-            // discard the checkpoint's temporaries (HOST-026): by here there is nothing
+            // discard the checkpoint's temporaries: by here there is nothing
             // left to restore.
             steps.Add(await CommitAsync(installer, cmd, backup, Lease));
             return AgentCommandResult.Ok(steps.ToArray()) with
@@ -209,7 +209,7 @@ public sealed class DeployCertificateHandler
         catch (Exception ex)
         {
             Registrar(pasoEnCurso, cmd, ex);
-            // HOST-023: cualquier fallo, también una cancelación, corre el rollback, y éste
+            // Cualquier fallo, también una cancelación, corre el rollback, y éste
             // usa CancellationToken.None para terminar aunque el host se cancele.
             var rollbackVerified = false;
             var rollbackCompleted = false;
