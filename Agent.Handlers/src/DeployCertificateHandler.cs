@@ -258,8 +258,8 @@ public sealed class DeployCertificateHandler
                         // el del checkpoint». Este cierre exige los dos: un provider que
                         // restaure un binding apuntando a otro certificado no puede cerrar
                         // RollbackVerify=Ok.
-                        var bindingRestored = installer is IRollbackStateVerifier restl
-                            ? await restl.IsRollbackStateRestoredAsync(cmd.Binding, backup, CancellationToken.None)
+                        var bindingRestored = installer is IRollbackStateVerifier verifier
+                            ? await verifier.IsRollbackStateRestoredAsync(cmd.Binding, backup, CancellationToken.None)
                             : backup.PreviousThumbprint is not null
                                 || (await IsAuthoritativeEndpointAsync(installer, cmd, Lease)).GetValueOrDefault();
                         rollbackVerified = endpointRestored && bindingRestored;

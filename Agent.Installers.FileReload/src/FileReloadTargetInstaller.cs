@@ -295,12 +295,12 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
                 "ciegas la configuración de un cliente.");
 
         var vhosts = new List<(ApacheVirtualHost Vhost, VhostTlsDirectives? Tls)>();
-        foreach (var provinencia in ApacheVirtualHostDump.Parse(salida.StandardOutput))
+        foreach (var vhost in ApacheVirtualHostDump.Parse(salida.StandardOutput))
         {
-            var texto = await ops.ReadTextAsync(provinencia.ConfigFile, ct);
+            var texto = await ops.ReadTextAsync(vhost.ConfigFile, ct);
             // A configuration file that cannot be read still keeps its vhost in the list, but with
             // null TLS directives, and it is left to the plan to handle.
-            vhosts.Add((provinencia, texto is null ? null : ApacheVhostTlsDirectives.Read(texto, provinencia.ConfigLine)));
+            vhosts.Add((vhost, texto is null ? null : ApacheVhostTlsDirectives.Read(texto, vhost.ConfigLine)));
         }
 
         return ApacheVhostRewritePlan.Build(vhosts, NamesOf(material.CertificatePem),
@@ -363,7 +363,7 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
         // this hostname and port.
         if (plan.ToRewrite.Count == 0) return;
 
-        var malla = new ConfigBlockRewriter(ops);
+        var reescritor = new ConfigBlockRewriter(ops);
         var marcador = HAProxyBindRewriter.MarkerPath(b.Hostname, b.Port);
 
         // Todos los binds en una sola aplicación bajo el mismo marcador.
@@ -371,7 +371,7 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
         // There is one block per bind line. Sharing one marker lets RollbackAsync and
         // DiscardCheckpointAsync undo or forget all of them in a single call.
         bloques.AddRange(plan.ToRewrite.Select(r => new BloqueAEscribir(configPath, r.Bind.Linea)));
-        await malla.ApplyAsync(marcador, bloques,
+        await reescritor.ApplyAsync(marcador, bloques,
             (texto, linea) => HAProxyBindRewriter.Rewrite(texto, linea, files.CertPath), ct);
     }
 
@@ -650,10 +650,10 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
             {
                 // Running "true" shows that the session can execute commands, not merely that it
                 // opened.
-                var deputado = await ops.RunProbeAsync("true", ct);
-                if (deputado.ExitCode != 0)
+                var prueba = await ops.RunProbeAsync("true", ct);
+                if (prueba.ExitCode != 0)
                     return new ConnectionTestResult(false,
-                        ConnectionTestTokens.ConCodigo("session-opened-cannot-execute", deputado.ExitCode),
+                        ConnectionTestTokens.ConCodigo("session-opened-cannot-execute", prueba.ExitCode),
                         ServerResolved: null, EndpointResolved: null);
             }
             finally { if (ops is not null) await ops.DisposeAsync(); }

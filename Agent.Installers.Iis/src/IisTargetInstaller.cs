@@ -66,7 +66,7 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
             return [];
         }
 
-        var seen = new HashSet<(string Host, int Port)>(ValueTupleComparer.OrdinalIgnoreCaseOnHost);
+        var seen = new HashSet<(string Host, int Port)>(HostPortComparer.OrdinalIgnoreCaseOnHost);
         return bindings
             .Where(b => b.Host.Length > 0 && seen.Add((b.Host, b.Port)))
             .Select(b => new EnumeratedTargetEndpoint(b.SiteName, b.Host, b.Port))
@@ -223,9 +223,9 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
     /// <summary>
     /// Deduplicación por puerto y por host sin distinguir mayúsculas.
     /// </summary>
-    private sealed class ValueTupleComparer : IEqualityComparer<(string Host, int Port)>
+    private sealed class HostPortComparer : IEqualityComparer<(string Host, int Port)>
     {
-        public static readonly ValueTupleComparer OrdinalIgnoreCaseOnHost = new();
+        public static readonly HostPortComparer OrdinalIgnoreCaseOnHost = new();
 
         public bool Equals((string Host, int Port) x, (string Host, int Port) y)
             => x.Port == y.Port && string.Equals(x.Host, y.Host, StringComparison.OrdinalIgnoreCase);

@@ -19,11 +19,11 @@ public static class FieldSpecResolution
         }
 
         // Null is matched as an empty string, so only an option or alias declared as empty can
-        // match it. Despite the name, no trimming happens.
-        var trimmed = value ?? string.Empty;
+        // match it.
+        var candidate = value ?? string.Empty;
         return field.Options.FirstOrDefault(option =>
-            string.Equals(option.Value, trimmed, StringComparison.OrdinalIgnoreCase)
-            || option.Aliases.Any(alias => string.Equals(alias, trimmed, StringComparison.OrdinalIgnoreCase)));
+            string.Equals(option.Value, candidate, StringComparison.OrdinalIgnoreCase)
+            || option.Aliases.Any(alias => string.Equals(alias, candidate, StringComparison.OrdinalIgnoreCase)));
     }
 
     /// <summary>
