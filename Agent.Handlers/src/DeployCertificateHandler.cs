@@ -10,7 +10,7 @@ namespace Agent.Handlers;
 public sealed class DeployCertificateHandler
 {
     private readonly IEnumerable<ITargetInstaller> _installers;
-    private readonly System.Func<TimeSpan, CancellationToken, Task> _sleep;
+    private readonly Func<TimeSpan, CancellationToken, Task> _sleep;
     private readonly SecretLeaseBroker _leases;
     private readonly IServedEndpointObserver _endpointObserver;
     private readonly ILogger<DeployCertificateHandler>? _logger;
@@ -19,7 +19,7 @@ public sealed class DeployCertificateHandler
         IEnumerable<ITargetInstaller> installers,
         SecretLeaseBroker leases,
         IServedEndpointObserver endpointObserver,
-        System.Func<TimeSpan, CancellationToken, Task>? sleep = null,
+        Func<TimeSpan, CancellationToken, Task>? sleep = null,
         ILogger<DeployCertificateHandler>? logger = null)
     {
         _installers = installers;
@@ -37,11 +37,10 @@ public sealed class DeployCertificateHandler
 
     private void Registrar(string paso, DeployCertificateCommand cmd, Exception ex)
     {
-        var log = _logger;
         // With no logger configured, failures are still reflected in the step list but leave no
         // log line.
-        if (log is null) return;
-        log.LogError(ex,
+        if (_logger is null) return;
+        _logger.LogError(ex,
             "Despliegue sobre {Tipo} «{Sitio}» ({Host}:{Puerto}): el paso {Paso} murió con {Excepcion}. "
             + "Al control plane sólo le viaja el tipo saneado; el motivo completo es esta línea y su pila.",
             cmd.Binding.TargetType, cmd.Binding.SiteName, cmd.Binding.Hostname, cmd.Binding.Port,

@@ -70,10 +70,9 @@ public static class ReprofileActivationPolicy
                 $"este agente no sabe activar un paquete de runtime {runtime}");
 
         // La ventana se evalúa acá y no se delega al runner.
-        var window = plan.NotBeforeUtc;
         // The window start is exclusive of the past only: when NotBeforeUtc equals nowUtc,
         // activation starts. A null window always starts.
-        if (window is { } defer && defer > nowUtc)
+        if (plan.NotBeforeUtc is { } defer && defer > nowUtc)
             return new("ACTIVATION_DEFERRED", defer,
                 $"fuera de la ventana de mantenimiento: el paquete verificado espera hasta {defer:O}");
 

@@ -107,7 +107,7 @@ public static class ApacheVhostRewritePlan
         string[] coveredWithoutTls = clasificados
             .Where(e => e.Estado == EstadoDelSitio.SinTls)
             .SelectMany(e => NamesOf(e.Vhost))
-            .Where(n => ControlPlane.Core.Domain.CertificateEndpointSelection.Covers(certificateNames, n)
+            .Where(n => CertificateEndpointSelection.Covers(certificateNames, n)
                 && !namesWithTls.Contains(n))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -132,7 +132,7 @@ public static class ApacheVhostRewritePlan
         => new[] { vhost.ServerName }.Concat(vhost.Aliases);
 
     private static bool CoversAnyNameOf(IReadOnlyList<string> certificateNames, ApacheVirtualHost vhost)
-        => NamesOf(vhost).Any(n => ControlPlane.Core.Domain.CertificateEndpointSelection.Covers(certificateNames, n));
+        => NamesOf(vhost).Any(n => CertificateEndpointSelection.Covers(certificateNames, n));
 
     /// <summary>
     /// With canonical "wildcard.example" and marker "api.example", a vhost is skipped; with marker

@@ -2,9 +2,10 @@ namespace Agent.Installers.Iis;
 
 using System.Net;
 using System.Runtime.Versioning;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using ControlPlane.Core.Security;
 using Microsoft.Web.Administration;
-using SecurityCrypto = System.Security.Cryptography;
 
 /// <summary>
 /// Gestión real de IIS a través de Microsoft.Web.Administration y del almacén
@@ -20,18 +21,16 @@ public sealed class IisSiteManager : IIisBindingEnumerator, IIisSiteManager
     public IReadOnlyList<IisHttpsBinding> EnumerateHttpsBindings()
     {
         using var manager = new ServerManager();
-        var resultado = new List<IisHttpsBinding>();
-        resultado.AddRange(
-            manager.Sites
-                .SelectMany(static site => site.Bindings, static (Site site, Binding binding) => (site, binding))
-                .Where(static b =>
-                    b.binding.Protocol == "https"
-                    && b.binding.EndPoint is not null)
-                .Select(static b => new IisHttpsBinding(
-                    b.site.Name,
-                    b.binding.Host ?? string.Empty,
-                    b.binding.EndPoint!.Port)));
-        return resultado;
+        return manager.Sites
+            .SelectMany(static site => site.Bindings, static (Site site, Binding binding) => (site, binding))
+            .Where(static b =>
+                b.binding.Protocol == "https"
+                && b.binding.EndPoint is not null)
+            .Select(static b => new IisHttpsBinding(
+                b.site.Name,
+                b.binding.Host ?? string.Empty,
+                b.binding.EndPoint!.Port))
+            .ToList();
     }
 
     /// <summary>
@@ -88,7 +87,7 @@ public sealed class IisSiteManager : IIisBindingEnumerator, IIisSiteManager
         }
 
         using var cert = found[0];
-        return Convert.ToHexString(SecurityCrypto.SHA256.HashData(cert.RawData));
+        return Convert.ToHexString(SHA256.HashData(cert.RawData));
     }
 
     /// <summary>
@@ -142,7 +141,7 @@ public sealed class IisSiteManager : IIisBindingEnumerator, IIisSiteManager
     public string? GetServedThumbprint(string hostname, int port)
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        return ControlPlane.Core.Security.ServedCertificateProbe.GetServedThumbprintAsync(hostname, port, cts.Token)
+        return ServedCertificateProbe.GetServedThumbprintAsync(hostname, port, cts.Token)
             .GetAwaiter().GetResult();
     }
 }

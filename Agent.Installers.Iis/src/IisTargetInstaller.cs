@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using ControlPlane.Core.Security;
-using SecurityCrypto = System.Security.Cryptography;
 
 /// <summary>
 /// Instalador de destino IIS: las operaciones se abren con la fábrica según la

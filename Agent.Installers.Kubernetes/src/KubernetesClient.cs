@@ -7,6 +7,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using ControlPlane.Core.Contracts;
+using ControlPlane.Core.Contracts.Models;
 using ControlPlane.Core.Security;
 
 namespace Agent.Installers.Kubernetes;
@@ -370,14 +372,13 @@ public sealed record KubernetesConnection(
 /// Instalador «Kubernetes» (API REST nativa): publica el certificado en un Secret TLS del cluster y
 /// lee el registro de conexión del vault.
 /// </summary>
-public sealed class KubernetesTargetInstaller : ControlPlane.Core.Contracts.ITargetInstaller,
-                                                ControlPlane.Core.Contracts.IConnectionTester
+public sealed class KubernetesTargetInstaller : ITargetInstaller, IConnectionTester
 {
     public string TargetType => "Kubernetes";
 
     private IKubernetesClient _client;
-    private ControlPlane.Core.Contracts.IPluginVault _vault;
-    public KubernetesTargetInstaller(IKubernetesClient client, ControlPlane.Core.Contracts.IPluginVault vault)
+    private IPluginVault _vault;
+    public KubernetesTargetInstaller(IKubernetesClient client, IPluginVault vault)
     {
         _client = client;
         _vault = vault;
@@ -408,7 +409,7 @@ public sealed class KubernetesTargetInstaller : ControlPlane.Core.Contracts.ITar
         return Convert.ToHexString(SHA256.HashData(cert.RawData));
     }
 
-    public async Task<ControlPlane.Core.Contracts.Models.InstallBackup> BackupAsync(ControlPlane.Core.Contracts.Models.TargetBinding b, CancellationToken ct)
+    public async Task<InstallBackup> BackupAsync(TargetBinding b, CancellationToken ct)
     {
         var conn = await ConnAsync(b.SiteName, ct);
         // El thumbprint previo es el del Secret, no el del host.
@@ -416,10 +417,10 @@ public sealed class KubernetesTargetInstaller : ControlPlane.Core.Contracts.ITar
         // Null when the Secret is absent or has no tls.crt.
         var priorThumb = Sha256Of(priorPem);
         await _client.BackupSecretAsync(conn, ct);
-        return new ControlPlane.Core.Contracts.Models.InstallBackup($"kubernetes:{conn.Namespace}/{conn.SecretName}", priorThumb);
+        return new InstallBackup($"kubernetes:{conn.Namespace}/{conn.SecretName}", priorThumb);
     }
 
-    public async Task InstallAsync(ControlPlane.Core.Contracts.Models.TargetBinding b, ControlPlane.Core.Contracts.Models.CertificateMaterial material, CancellationToken ct)
+    public async Task InstallAsync(TargetBinding b, CertificateMaterial material, CancellationToken ct)
     {
         var conn = await ConnAsync(b.SiteName, ct);
         var key = await _vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
@@ -432,9 +433,9 @@ public sealed class KubernetesTargetInstaller : ControlPlane.Core.Contracts.ITar
     /// <summary>
     /// No reload step is performed: writing the Secret is the whole install.
     /// </summary>
-    public Task ReloadAsync(ControlPlane.Core.Contracts.Models.TargetBinding b, CancellationToken ct) => Task.CompletedTask;
+    public Task ReloadAsync(TargetBinding b, CancellationToken ct) => Task.CompletedTask;
 
-    public async Task<ControlPlane.Core.Contracts.Models.VerifyResult> VerifyAsync(ControlPlane.Core.Contracts.Models.TargetBinding b, ControlPlane.Core.Contracts.Models.ExpectedCertificate expected, CancellationToken ct)
+    public async Task<VerifyResult> VerifyAsync(TargetBinding b, ExpectedCertificate expected, CancellationToken ct)
     {
         var conn = await ConnAsync(b.SiteName, ct);
         var servedPem = await _client.GetSecretCertificatePemAsync(conn, ct);
@@ -442,18 +443,18 @@ public sealed class KubernetesTargetInstaller : ControlPlane.Core.Contracts.ITar
         // A null thumbprint never matches. The comparison ignores case because ToHexString returns
         // uppercase.
         var matches = servedThumb is not null && string.Equals(servedThumb, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
-        return new ControlPlane.Core.Contracts.Models.VerifyResult(matches, servedThumb,
+        return new VerifyResult(matches, servedThumb,
             matches ? null : $"served={servedThumb} expected={expected.Sha256Thumbprint}");
     }
 
-    public async Task RollbackAsync(ControlPlane.Core.Contracts.Models.TargetBinding b, ControlPlane.Core.Contracts.Models.InstallBackup backup, CancellationToken ct)
+    public async Task RollbackAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)
     {
         var conn = await ConnAsync(b.SiteName, ct);
         await _client.RestoreSecretAsync(conn, ct);
     }
 
-    async Task<ControlPlane.Core.Contracts.ConnectionTestResult> ControlPlane.Core.Contracts.IConnectionTester.TestAsync(
-        ControlPlane.Core.Contracts.ConnectionTestTarget target, CancellationToken ct)
+    async Task<ConnectionTestResult> IConnectionTester.TestAsync(
+        ConnectionTestTarget target, CancellationToken ct)
     {
         KubernetesConnection conn;
         // Any failure to read or parse the record maps to "no-connection-record", while
@@ -462,18 +463,18 @@ public sealed class KubernetesTargetInstaller : ControlPlane.Core.Contracts.ITar
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Código estable aparte del de auth: el técnico repara la configuración, no el token.
-            return new ControlPlane.Core.Contracts.ConnectionTestResult(false, "no-connection-record");
+            return new ConnectionTestResult(false, "no-connection-record");
         }
         try
         {
             await _client.TestConnectionAsync(conn, ct);
-            return new ControlPlane.Core.Contracts.ConnectionTestResult(true, "connection-ok");
+            return new ConnectionTestResult(true, "connection-ok");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Clasificación compartida de Core (`ConnectionTestTokens.Clasificar`).
-            return new ControlPlane.Core.Contracts.ConnectionTestResult(false,
-                ControlPlane.Core.Contracts.ConnectionTestTokens.Clasificar(ex));
+            return new ConnectionTestResult(false,
+                ConnectionTestTokens.Clasificar(ex));
         }
     }
 }

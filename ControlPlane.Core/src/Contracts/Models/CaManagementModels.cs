@@ -3,8 +3,7 @@ using ControlPlane.Core.Domain;
 namespace ControlPlane.Core.Contracts.Models;
 
 /// <summary>Status of an ACME order.</summary>
-public enum
-    CaOrderStatus
+public enum CaOrderStatus
 {
     /// <summary>
     /// Mirrors the ACME order lifecycle; Invalid is terminal.
